@@ -217,6 +217,7 @@ namespace EasyBackup.ViewModel.Commands
                     MainViewModel.getInstance().OngoingModel.setCurrentBackup(_target,
                         MainViewModel.getInstance()
                             .OngoingIsManual, this);
+                    updateNumberOfFiles();
                     Thread.Sleep(100);
                     if (Settings.Type == BackupCommandSettings.BackupType.NETWORK)
                     {
@@ -752,7 +753,7 @@ namespace EasyBackup.ViewModel.Commands
             if (monthFolderToYear.Count > 12)
             {
                 monthFolderToYear.Sort(sortFolders);
-                if (!checkYearAlreadySaved(monthFolderToYear[0], monthFolderToYear.ToArray()))
+                if (!checkYearAlreadySaved(monthFolderToYear[0], Directory.GetDirectories(yearsFolder)))
                 {
                     var yearName = monthFolderToYear[0].Substring(monthFolderToYear[0].LastIndexOf('\\'),
                         monthFolderToYear[0].Length - monthFolderToYear[0].LastIndexOf('\\'));
@@ -760,7 +761,7 @@ namespace EasyBackup.ViewModel.Commands
                     ZlpIOHelper.MoveDirectory(monthFolderToYear[0], yearsFolder + "\\" + yearName);
                 }
                 else
-                    TryDelete(monthFolderToYear[13], true);
+                    TryDelete(monthFolderToYear[0], true);
             }
         }
 
