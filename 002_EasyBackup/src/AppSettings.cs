@@ -48,7 +48,8 @@ namespace EasyBackup
             return new AppSettings
             {
                 Jobs = new List<BackupCommandSettings> { defaultJob },
-                NextBackups = new Dictionary<int, DateTime>()
+                NextBackups = new Dictionary<int, DateTime>(),
+                NextReminder = DateTime.Now.AddDays(7)
             };
         }
 
