@@ -7,8 +7,6 @@ namespace AbMft.FileSystemScanner
 {
     public class FileEntry
     {
-        public string FullName { get; set; }
-
         public long RealSize { get; set; }
     }
 }
@@ -33,7 +31,7 @@ namespace AbMft.AlternativeScanner
                 try
                 {
                     foreach (var file in directory.GetFiles())
-                        found.Add(new FileEntry { FullName = file.FullName, RealSize = file.Length });
+                        found.Add(new FileEntry { RealSize = file.Length });
                     foreach (var subdirectory in directory.GetDirectories())
                         pending.Push(subdirectory);
                 }
