@@ -63,14 +63,16 @@ namespace RenvaTia
         public void copyFiles(List<string> folders, string targetLocation, string linkLocation = "", int timeout = 3000)
         {
             _counter = 0;
+            syncStopped = false;
             _backupFolders = folders;
-            _maxCount = folders.Count;
+            // Only folders that exist run rsync, so only they count towards the finish.
+            _maxCount = folders.Count(Directory.Exists);
             processList = new List<Process>();
             _busyFiles = new List<string>();
             foreach (var folder in folders)
             {
-                // An abort stops the loop before the next folder starts. The flag is reset here so
-                // that a later run can start normally.
+                // An abort stops the loop before the next folder starts. The flag is reset here and
+                // at the start of each run, so that a later run can start normally.
                 if (syncStopped)
                 {
                     syncStopped = false;
@@ -131,6 +133,7 @@ namespace RenvaTia
         private void UnmountDrive()
         {
             DoProcess("net", "use /D /y " + _newMount);
+            _unMountNecessary = false;
         }
 
         private void DoProcess(string cmd, string argv)
@@ -158,7 +161,7 @@ namespace RenvaTia
         {
             if (processList != null && processList.Count > 0)
             {
-                foreach (Process process in processList)
+                foreach (Process process in processList.ToList())
                 {
                     try
                     {
@@ -283,14 +286,15 @@ namespace RenvaTia
                     }
                     catch (Exception ex)
                     {
+                        _log?.Error("Could not run rsync", ex);
+                        RsyncError?.Invoke(this, new RsyncEventArgs(ex.Message));
                     }
                     finally
                     {
                         // The shadow-copy pass, unmount and ProcessFinished run only after the
                         // last folder's rsync, because _counter has to reach the folder count.
-                        // They also need rsync's summary line to have been seen. Skipped folders
-                        // never call this method, so the count is not reached when any folder is
-                        // missing.
+                        // They also need rsync's summary line to have been seen. Missing folders
+                        // never call this method and are not in the count.
                         if (++_counter == _maxCount && done)
                         {
                             if (_busyFiles.Count > 0 & useShadowcopy)
@@ -300,7 +304,9 @@ namespace RenvaTia
                                 {
                                     toCopy.Add(toWindowsPath(filepath));
                                 }
-                                DoShadowCopy(toCopy, toWindowsPath(_targetLocation));
+                                // Each source drive's files go to that drive's subfolder of the target.
+                                foreach (var driveFiles in toCopy.GroupBy(f => f.Substring(0, 1)))
+                                    DoShadowCopy(driveFiles.ToList(), Path.Combine(Path.GetDirectoryName(toWindowsPath(_targetLocation)), driveFiles.Key));
                             }
                             processList.Clear();
                             if (_unMountNecessary)
@@ -336,6 +342,7 @@ namespace RenvaTia
                 {
                     OSTkey.DeleteValue("OutlookOST");
                 }
+                OSTkey.Close();
 
             }
 
@@ -352,6 +359,7 @@ namespace RenvaTia
                 {
                     OSTkey.SetValue("OutlookOST", _OSTKeyContent);
                 }
+                OSTkey.Close();
 
             }
 
@@ -363,68 +371,73 @@ namespace RenvaTia
             var rse = new RsyncEventArgs("Processing Shadow Copies.");
             FileCopied?.Invoke(this, rse);
             // The OutlookOST value is taken out of FilesNotToSnapshot so that those files are
-            // captured in the snapshot. The value is restored at the end, but only if this method
-            // runs to completion.
+            // captured in the snapshot. The value is restored at the end, also when a step fails.
             RemoveOSTRegistryKey();
-            // Files are grouped by volume root, so that one VSS snapshot is set up per drive
-            // rather than one per file.
-            Dictionary<string, List<string>> filesAndDevices = new Dictionary<string, List<string>>();
-            foreach (var file in files)
+            try
             {
-                string device = Path.GetPathRoot(file);
-                if (filesAndDevices.ContainsKey(device))
+                // Files are grouped by volume root, so that one VSS snapshot is set up per drive
+                // rather than one per file.
+                Dictionary<string, List<string>> filesAndDevices = new Dictionary<string, List<string>>();
+                foreach (var file in files)
                 {
-                    List<string> l = filesAndDevices[device];
-                    l.Add(file);
-                    filesAndDevices[device] = l;
+                    string device = Path.GetPathRoot(file);
+                    if (filesAndDevices.ContainsKey(device))
+                    {
+                        List<string> l = filesAndDevices[device];
+                        l.Add(file);
+                        filesAndDevices[device] = l;
+                    }
+                    else
+                    {
+                        filesAndDevices.Add(device, new List<string> { file });
+                    }
                 }
-                else
+                foreach (var kvp in filesAndDevices)
                 {
-                    filesAndDevices.Add(device, new List<string> { file });
-                }
-            }
-            foreach (var kvp in filesAndDevices)
-            {
                 
-                var volume = kvp.Key;
-                var toShadowCopy = kvp.Value;
-                VssBackup backup = new VssBackup();
-                backup.Setup(volume);
-                _log?.Info("Created shadow copy volume for device " + volume);
-                foreach (string file in toShadowCopy)
-                {
-                    string snapshotPath = backup.GetSnapshotPath(file);
-                    string subpath = Path.GetDirectoryName(file);
-                    // By default only the last directory name plus the file name is kept. When the
-                    // file lies under a chosen backup folder, the drive part ("C:") is dropped
-                    // instead, so the copy lands at the same relative path that rsync uses.
-                    subpath = subpath.Substring(subpath.LastIndexOf("\\"));
-                    foreach (string folder in _backupFolders)
+                    var volume = kvp.Key;
+                    var toShadowCopy = kvp.Value;
+                    VssBackup backup = new VssBackup();
+                    backup.Setup(volume);
+                    _log?.Info("Created shadow copy volume for device " + volume);
+                    foreach (string file in toShadowCopy)
                     {
-                        if (file.StartsWith(folder))
-                            subpath = file.Substring(2);
-                    }
-
-                    try
-                    {
-                        Alphaleonis.Win32.Filesystem.File.Copy(snapshotPath, destination + "\\" + subpath);
-                        // After the snapshot copy succeeds, this looks in the destination
-                        // directory for a leftover "~name.tmp" next to the copied file and removes
-                        // it.
-                        string tempFilePath = destination + subpath.Substring(0, subpath.LastIndexOf("\\")) + "\\~" + Path.GetFileName(file) + ".tmp";
-                        if (Alphaleonis.Win32.Filesystem.File.Exists(tempFilePath))
+                        string snapshotPath = backup.GetSnapshotPath(file);
+                        string subpath = Path.GetDirectoryName(file);
+                        // By default only the last directory name plus the file name is kept. When the
+                        // file lies under a chosen backup folder, the drive part ("C:") is dropped
+                        // instead, so the copy lands at the same relative path that rsync uses.
+                        subpath = subpath.Substring(subpath.LastIndexOf("\\")) + "\\" + Path.GetFileName(file);
+                        foreach (string folder in _backupFolders)
                         {
-                            Alphaleonis.Win32.Filesystem.File.Delete(tempFilePath);
+                            if (file.StartsWith(folder))
+                                subpath = file.Substring(2);
                         }
-                        _log?.Info("Performing shadowcopy for " + file);
-                    }
-                    catch (Exception ex)
-                    {
-                        _log?.Info("VSS error on " + file + " : " + ex.Message);
+
+                        try
+                        {
+                            Alphaleonis.Win32.Filesystem.File.Copy(snapshotPath, destination + "\\" + subpath);
+                            // After the snapshot copy succeeds, this looks in the destination
+                            // directory for a leftover "~name.tmp" next to the copied file and removes
+                            // it.
+                            string tempFilePath = destination + subpath.Substring(0, subpath.LastIndexOf("\\")) + "\\~" + Path.GetFileName(file) + ".tmp";
+                            if (Alphaleonis.Win32.Filesystem.File.Exists(tempFilePath))
+                            {
+                                Alphaleonis.Win32.Filesystem.File.Delete(tempFilePath);
+                            }
+                            _log?.Info("Performing shadowcopy for " + file);
+                        }
+                        catch (Exception ex)
+                        {
+                            _log?.Info("VSS error on " + file + " : " + ex.Message);
+                        }
                     }
                 }
             }
-            AddOSTRegistryKey();
+            finally
+            {
+                AddOSTRegistryKey();
+            }
         }
 
         private string toWindowsPath(string path)
