@@ -338,15 +338,14 @@ namespace EasyBackup.ViewModel.Commands
             {
                 var fileScanner = new Win32ApiIndexer();
                 ulong needed = 0;
-                foreach(var folder in Settings.BackupFolders)
+                foreach(var folder in _folders)
                 {
                     var src = folder;
                     if (!src.EndsWith("\\")) src += "\\";
 
                     foreach(var file in fileScanner.FindAllFilesInInternal(src).ToList())
                     {
-                        // Only Settings.BackupFolders are summed here, not the personal folders
-                        // added in Execute.
+                        // All folders collected in Execute are summed, the personal ones included.
                         needed += (ulong)(file.RealSize);
 
                     }
@@ -557,9 +556,9 @@ namespace EasyBackup.ViewModel.Commands
                 //handle day folders
                 daysFolder.Sort(sortFolders);
                 //return the newest folder that is not marked as running (with ! as prefix)
-                for (var i = daysFolder.Count - 1; i > 0; i--)
+                for (var i = daysFolder.Count - 1; i >= 0; i--)
                 {
-                    if (!daysFolder[i].StartsWith("!"))
+                    if (!new DirectoryInfo(daysFolder[i]).Name.StartsWith("!"))
                         return daysFolder[i];
                 }
 
@@ -573,8 +572,8 @@ namespace EasyBackup.ViewModel.Commands
                 return weeksFolder.Last();
             }
 
-            // With no day or week folders the result is null, not "".
-            return null;
+            // With no day or week folders the result is "", so the free-space check runs.
+            return "";
         }
 
         private string createBackupFolder()
@@ -703,7 +702,8 @@ namespace EasyBackup.ViewModel.Commands
                             break;
                     }
 
-                    if (diffDays >= 7) dayFolderToWeek.Add(folder);
+                    // A folder two or more months back, or from an earlier year, is old enough anyway.
+                    if (diffDays >= 7 || month - monthF > 1 || year > yearF) dayFolderToWeek.Add(folder);
                 }
                 else if (year > yearF)
                     // this should not happen since a weekly backup should happen somewhere between
@@ -881,11 +881,11 @@ namespace EasyBackup.ViewModel.Commands
         {
             if (monthFolders.Length == 0) return false;
 
-            // This takes the second '-'-separated field of the full path, which is the MM part of
-            // a dd-MM-yyyy name when nothing earlier in the path contains a dash.
-            var m = folder.Split('-')[1];
+            // Month and year of the dd-MM-yyyy names are compared, so the same month of another
+            // year does not count.
+            var m = getDatesFromFolderName(folder);
             foreach (var s in monthFolders)
-                if (s.Split('-')[1] == m) return true;
+                if (getDatesFromFolderName(s)[1] == m[1] && getDatesFromFolderName(s)[2] == m[2]) return true;
 
             return false;
         }
