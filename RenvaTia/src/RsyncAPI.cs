@@ -17,16 +17,16 @@ namespace RenvaTia
     /// </summary>
     public class RsyncEventArgs : EventArgs
     {
-        private readonly string _filepath;
+        private readonly string _message;
 
-        public RsyncEventArgs(string filepath)
+        public RsyncEventArgs(string message)
         {
-            _filepath = filepath;
+            _message = message;
         }
 
         public string RSyncMessage
         {
-            get { return _filepath; }
+            get { return _message; }
         }
     }
 
@@ -126,7 +126,7 @@ namespace RenvaTia
             // This picks the first free drive letter from D to Z. If every letter is in use, First
             // throws.
             var driveLetter = "DEFGHIJKLMNOPQRSTUVWXYZ".Except(DriveInfo.GetDrives().Select(d => d.Name.First())).First();
-            DoProcess("net", "use " + driveLetter.ToString() + ": \"" + target + "\"");
+            DoProcess("net", "use " + driveLetter + ": \"" + target + "\"");
             return driveLetter + ":";
         }
 
@@ -153,7 +153,7 @@ namespace RenvaTia
             process.WaitForExit();
             // Output is read only after exit, so a command that writes more than the pipe buffer
             // can block WaitForExit.
-            var allText = process.StandardOutput.ReadToEnd();
+            process.StandardOutput.ReadToEnd();
             process.Dispose();
         }
 
@@ -170,7 +170,7 @@ namespace RenvaTia
                             process.Kill();
                         }
                     }
-                    catch (InvalidOperationException ex)
+                    catch (InvalidOperationException)
                     {
                     }
                 }
@@ -237,8 +237,7 @@ namespace RenvaTia
                                 if (e.Data.EndsWith(@"/") || (rgx.IsMatch(e.Data.Replace(",",".")) && !endRgx.IsMatch(e.Data.Replace(",","."))))
                                 {
                                     string filepath = e.Data.Replace("/", "\\");
-                                    var rse = new RsyncEventArgs("Copied: "+_currentFolder.Substring(0,3) + filepath);
-                                    FileCopied?.Invoke(this, rse);
+                                    FileCopied?.Invoke(this, new RsyncEventArgs("Copied: "+_currentFolder.Substring(0,3) + filepath));
                                 }
                                 else if (endRgx.IsMatch(e.Data.Replace(",", ".")))
                                 {
@@ -260,17 +259,16 @@ namespace RenvaTia
                                 // rsync's message.
                                 if (e.Data.Contains("Device or resource busy")|| e.Data.Contains("Permission denied"))
                                 {
-                                string buzyFile = e.Data.Split('"')[1];
-                                    if (!_busyFiles.Contains(buzyFile))
+                                string busyFile = e.Data.Split('"')[1];
+                                    if (!_busyFiles.Contains(busyFile))
                                     {
-                                        _busyFiles.Add(buzyFile);
-                                        _log?.Info("Could not copy "+ buzyFile + " (file busy)");
+                                        _busyFiles.Add(busyFile);
+                                        _log?.Info("Could not copy "+ busyFile + " (file busy)");
                                     }
                             }
                             else
                             {
-                                    var rse = new RsyncEventArgs(e.Data);
-                                    RsyncError?.Invoke(this, rse);
+                                    RsyncError?.Invoke(this, new RsyncEventArgs(e.Data));
 
                                 }
                             }
@@ -297,7 +295,7 @@ namespace RenvaTia
                         // never call this method and are not in the count.
                         if (++_counter == _maxCount && done)
                         {
-                            if (_busyFiles.Count > 0 & useShadowcopy)
+                            if (_busyFiles.Count > 0 && useShadowcopy)
                             {
                                 List<string> toCopy = new List<string>();
                                 foreach (string filepath in _busyFiles)
@@ -366,10 +364,9 @@ namespace RenvaTia
 
         }
 
-        public void DoShadowCopy(List<string> files, String destination)
+        public void DoShadowCopy(List<string> files, string destination)
         {
-            var rse = new RsyncEventArgs("Processing Shadow Copies.");
-            FileCopied?.Invoke(this, rse);
+            FileCopied?.Invoke(this, new RsyncEventArgs("Processing Shadow Copies."));
             // The OutlookOST value is taken out of FilesNotToSnapshot so that those files are
             // captured in the snapshot. The value is restored at the end, also when a step fails.
             RemoveOSTRegistryKey();
@@ -383,9 +380,7 @@ namespace RenvaTia
                     string device = Path.GetPathRoot(file);
                     if (filesAndDevices.ContainsKey(device))
                     {
-                        List<string> l = filesAndDevices[device];
-                        l.Add(file);
-                        filesAndDevices[device] = l;
+                        filesAndDevices[device].Add(file);
                     }
                     else
                     {
