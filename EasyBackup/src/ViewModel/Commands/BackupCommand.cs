@@ -70,9 +70,9 @@ namespace EasyBackup.ViewModel.Commands
                 // the waiting-for-device text.
                 if (Settings.Type == BackupCommandSettings.BackupType.DEFAULT ||
                     Settings.Type == default(BackupCommandSettings.BackupType))
-                    ret = System.Windows.Application.Current.TryFindResource("EasyBackup.Settings.WaitingForDevice") as string;
+                    ret = Application.Current.TryFindResource("EasyBackup.Settings.WaitingForDevice") as string;
                 else if (Settings.BackupPeriod == Period.manual)
-                    ret = System.Windows.Application.Current.TryFindResource("EasyBackup.Settings.ChooseInterval.Manual") as string;
+                    ret = Application.Current.TryFindResource("EasyBackup.Settings.ChooseInterval.Manual") as string;
                 else ret = MainViewModel.getInstance().BackupJobs.NextBackups[Settings.BackupID].ToString("dd-MM-yyyy");
 
                 return ret;
@@ -85,7 +85,7 @@ namespace EasyBackup.ViewModel.Commands
                 var ret = "";
                 if (Settings.Type == BackupCommandSettings.BackupType.DEFAULT ||
                     Settings.Type == default(BackupCommandSettings.BackupType))
-                    ret = System.Windows.Application.Current.TryFindResource("EasyBackup.Settings.USBDevice") as string;
+                    ret = Application.Current.TryFindResource("EasyBackup.Settings.USBDevice") as string;
                 else
                 {
                     // Long targets are cut to 17 characters plus "...", so the shown text never
@@ -107,7 +107,7 @@ namespace EasyBackup.ViewModel.Commands
                 var ret = "";
                 if (Settings.Type == BackupCommandSettings.BackupType.DEFAULT ||
                     Settings.Type == default(BackupCommandSettings.BackupType))
-                    ret = System.Windows.Application.Current.TryFindResource("EasyBackup.Settings.USBDevice") as string;
+                    ret = Application.Current.TryFindResource("EasyBackup.Settings.USBDevice") as string;
                 else
                 {
                     ret = Settings.Drive;
@@ -148,7 +148,7 @@ namespace EasyBackup.ViewModel.Commands
                 // With nothing selected, the job stops before touching the target drive.
                 if (_folders.Count == 0)
                 {
-                    AbCommons.Helper.ViewHelper.ExecuteOnGuiThread(() =>
+                    ViewHelper.ExecuteOnGuiThread(() =>
                     {
                         AbMessageBox.ShowInternal(new View.Controls.EmptyBackupPopup());
                     });
@@ -177,8 +177,7 @@ namespace EasyBackup.ViewModel.Commands
                     // them, since Directory.GetDirectories throws on a missing folder.
                     createFolders();
                     handleFolders();
-                    var lastBackupFolder = "";
-                    lastBackupFolder = findNewestBackup(
+                    var lastBackupFolder = findNewestBackup(
                         Directory
                             .GetDirectories(Settings.Drive + "\\" +
                                             Language.GetTranslation("EasyBackup.Backup.DaysFolderName"))
@@ -213,7 +212,6 @@ namespace EasyBackup.ViewModel.Commands
                     MainViewModel.getInstance().OngoingIsManual =
                         Settings.Type == BackupCommandSettings.BackupType.NETWORK ||
                         Settings.Type == BackupCommandSettings.BackupType.LOCAL;
-                    var destFinal = _target;
                     MainViewModel.getInstance().OngoingModel.setCurrentBackup(_target,
                         MainViewModel.getInstance()
                             .OngoingIsManual, this);
@@ -227,7 +225,7 @@ namespace EasyBackup.ViewModel.Commands
                     else
                     {
                         rsyncApi.copyFiles(_folders,
-                            destFinal, lastBackupFolder, 3000);
+                            _target, lastBackupFolder, 3000);
                     }
                 }
                 else
@@ -263,7 +261,7 @@ namespace EasyBackup.ViewModel.Commands
             // The first drive letter from C to Z not currently in use is chosen. First throws if
             // all letters are taken.
             var drives = DriveInfo.GetDrives().Select(d => d.Name.First()).ToList();
-            var drive = chars.Except(drives.Select(d => d)).First();
+            var drive = chars.Except(drives).First();
             DoProcess("net", "use " + drive + ": " + target);
             return drive + ":";
         }
@@ -346,15 +344,14 @@ namespace EasyBackup.ViewModel.Commands
                     foreach(var file in fileScanner.FindAllFilesInInternal(src).ToList())
                     {
                         // All folders collected in Execute are summed, the personal ones included.
-                        needed += (ulong)(file.RealSize);
+                        needed += (ulong)file.RealSize;
 
                     }
                 }
 
                 // The free space must be strictly larger than the total size. If the free space
                 // cannot be read, the result is false.
-                var ret = freeBytes > needed;
-                return ret;
+                return freeBytes > needed;
             }
             return false;
 
@@ -478,7 +475,7 @@ namespace EasyBackup.ViewModel.Commands
                 // Only the drive letter and colon are compared, for example "E:", against each USB
                 // volume's logical drive.
                 var manualEject = Settings.Drive.Substring(0, 2);
-                foreach (Volume device in new UsbEject.VolumeDeviceClass().Devices)
+                foreach (Volume device in new VolumeDeviceClass().Devices)
                 {
                     if (device.IsUsb)
                     {
@@ -487,7 +484,7 @@ namespace EasyBackup.ViewModel.Commands
                             // The ongoing flag is cleared before ejecting and the pause gives the
                             // UI time to release the drive.
                             MainViewModel.getInstance().OngoingBackup = false;
-                            System.Threading.Thread.Sleep(500);
+                            Thread.Sleep(500);
                             device.Eject(false);
                         }
                     }
@@ -497,9 +494,9 @@ namespace EasyBackup.ViewModel.Commands
             BackupFinished?.Invoke(this, new EventArgs());
         }
 
-        private System.DateTime FindNextBackupDate(DayOfWeek day, Period period, int hour, int minute)
+        private DateTime FindNextBackupDate(DayOfWeek day, Period period, int hour, int minute)
         {
-            var date = System.DateTime.Today;
+            var date = DateTime.Today;
             switch (period)
             {
                 case Period.dayly:
@@ -509,7 +506,7 @@ namespace EasyBackup.ViewModel.Commands
                     {
                         // Weekly scheduling starts searching from tomorrow, so today is never
                         // picked even if it is the wanted weekday.
-                        date = FindNextDayOfWeek(day, System.DateTime.Today.AddDays(1));
+                        date = FindNextDayOfWeek(day, DateTime.Today.AddDays(1));
                         break;
                     }
                 case Period.monthly:
@@ -520,12 +517,10 @@ namespace EasyBackup.ViewModel.Commands
                         break;
                     }
             }
-            var time = new TimeSpan(hour, minute, 0);
-            var ret = date + time;
-            return ret;
+            return date + new TimeSpan(hour, minute, 0);
         }
 
-        private System.DateTime FindNextDayOfWeek(System.DayOfWeek day, System.DateTime startDate)
+        private DateTime FindNextDayOfWeek(DayOfWeek day, DateTime startDate)
         {
             var date = startDate;
             while (date.DayOfWeek != day) date = date.AddDays(1);
@@ -580,10 +575,10 @@ namespace EasyBackup.ViewModel.Commands
         {
             lock (datelock)
             {
-                var now = System.DateTime.Now;
+                var now = DateTime.Now;
                 // The lock plus a 1.2 second pause guarantees that two jobs started back to back
                 // never get the same folder name, because the name only resolves to whole seconds.
-                System.Threading.Thread.Sleep(1200);
+                Thread.Sleep(1200);
                 var tempTarget = now.ToString(@"dd-MM-yyyy_HH~mm~ss");
                 // rename after finish
                 _target = Settings.Drive + "\\" +
@@ -652,7 +647,7 @@ namespace EasyBackup.ViewModel.Commands
 
             var dayFolders = Directory.GetDirectories(daysFolder);
 
-            var date = System.DateTime.Now;
+            var date = DateTime.Now;
             var day = date.Day;
             var month = date.Month;
             var year = date.Year;
@@ -800,11 +795,11 @@ namespace EasyBackup.ViewModel.Commands
             }
         }
 
-        private bool isOlderThanTwoWeeks(string date)
+        private bool isOlderThanTwoWeeks(string folder)
         {
-            var dates = getDatesFromFolderName(date);
+            var dates = getDatesFromFolderName(folder);
             var input = new DateTime(int.Parse(dates[2]), int.Parse(dates[1]), int.Parse(dates[0]));
-            var limit = System.DateTime.Today.AddDays(-14);
+            var limit = DateTime.Today.AddDays(-14);
             // A folder dated exactly 14 days ago already counts as old enough.
             if (input.CompareTo(limit) <= 0) return true;
             return false;
@@ -836,7 +831,7 @@ namespace EasyBackup.ViewModel.Commands
             var retValue = new string[6];
             try
             {
-                var actFolder = Path.GetFileName(folder);
+                var folderName = Path.GetFileName(folder);
                 // The first pattern matches names with seconds (dd-MM-yyyy_HH~mm~ss), the second
                 // matches names without them. The second pattern is tried only when the first
                 // fails, because its greedy groups could also swallow a six-part name.
@@ -844,21 +839,21 @@ namespace EasyBackup.ViewModel.Commands
                     RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
                 var regSecond = new Regex(@"\!?(\d.*)-(\d.*)-(\d.*)_(\d.*)~(\d.*)",
                     RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
-                var pattern1 = regFirst.Matches(actFolder);
-                var pattern2 = regSecond.Matches(actFolder);
+                var matchesWithSeconds = regFirst.Matches(folderName);
+                var matchesWithoutSeconds = regSecond.Matches(folderName);
                 // A name counts only if exactly one match covers the whole folder name. Anything
                 // else throws, so every folder under the rotation folders must follow this naming.
-                if (pattern1.Count == 1 &&
-                    pattern1[0].Groups.Count == 7 &&
-                    pattern1[0].Groups[0].Value == actFolder)
-                    for (var i = 1; i < pattern1[0].Groups.Count; i++)
-                        retValue[i - 1] = pattern1[0].Groups[i].Value;
-                else if (pattern2.Count == 1 &&
-                         pattern2[0].Groups.Count == 6 &&
-                         pattern2[0].Groups[0].Value == actFolder)
+                if (matchesWithSeconds.Count == 1 &&
+                    matchesWithSeconds[0].Groups.Count == 7 &&
+                    matchesWithSeconds[0].Groups[0].Value == folderName)
+                    for (var i = 1; i < matchesWithSeconds[0].Groups.Count; i++)
+                        retValue[i - 1] = matchesWithSeconds[0].Groups[i].Value;
+                else if (matchesWithoutSeconds.Count == 1 &&
+                         matchesWithoutSeconds[0].Groups.Count == 6 &&
+                         matchesWithoutSeconds[0].Groups[0].Value == folderName)
                 {
-                    for (var i = 1; i < pattern2[0].Groups.Count; i++)
-                        retValue[i - 1] = pattern2[0].Groups[i].Value;
+                    for (var i = 1; i < matchesWithoutSeconds[0].Groups.Count; i++)
+                        retValue[i - 1] = matchesWithoutSeconds[0].Groups[i].Value;
                     // For names without seconds the sixth slot is filled with "00", so callers can
                     // always read six entries.
                     retValue[retValue.Length - 1] = "00";
